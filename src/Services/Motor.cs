@@ -46,9 +46,9 @@ public static class JanelaContexto
     /// <summary>
     /// Whitespace runs are collapsed before measuring. A longer text keeps n-1 characters plus the
     /// ellipsis, so the result never exceeds n; for example n=5 on "abcdefg" gives "abcd…". When
-    /// cutting happens, n must be at least 1.
+    /// cutting happens, n must be at least 1. Without n, the length of a context-panel row.
     /// </summary>
-    public static string Corta(string texto, int n)
+    public static string Corta(string texto, int n = 90)
     {
         var c = Regex.Replace(texto, @"\s+", " ").Trim();
         return c.Length <= n ? c : c[..(n - 1)].TrimEnd() + "…";

@@ -7,6 +7,7 @@
  * queries can run on different threads. The optional memory supplies the user's nickname and is
  * handed to every engine.
  */
+using System.IO;
 using System.Text.RegularExpressions;
 using QuaraRo.Models;
 using QuaraRo.Rower;
