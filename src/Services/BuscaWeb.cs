@@ -56,6 +56,13 @@ public static class BuscaWeb
     /// </summary>
     private static readonly HttpClient Http = CriarHttp();
 
+    /// <summary>
+    /// Base address of the Wikipedia of a language: MELTEVEL_WIKIPEDIA with "{lang}" in it (the
+    /// stand-in in stubs/Wikipedia, e.g. "http://127.0.0.1:5080/{lang}") or the real site.
+    /// </summary>
+    private static string Endereco(string lang) =>
+        (Environment.GetEnvironmentVariable("MELTEVEL_WIKIPEDIA") is { Length: > 0 } e ? e : "https://{lang}.wikipedia.org").Replace("{lang}", lang);
+
     // "O que é energia", "me fale sobre a gravidade", "quem é Einstein", "pesquise o que é um buraco negro…"
     private static readonly Regex Inicio = new(@"^(?:por favor\s+|pf\s+|me\s+|meltevel\s*,?\s+)*(?:o\s+que\s+(?:é|e|são|sao|foi|foram|significa|quer\s+dizer|voc[eê]\s+sabe\s+(?:sobre|de))|quem\s+(?:é|e|foi|são|sao|foram|descobriu|inventou|criou)|qual\s+(?:é|e|era|foi)|quais\s+(?:são|sao|foram)|quando\s+(?:foi|nasceu|aconteceu|surgiu)|onde\s+(?:fica|é|e|nasceu)|como\s+(?:funciona|surgiu|nasceu)|(?:fale|fala|conte|conta|explique|explica|diga|diz|mostre|mostra)(?:\s+mais)?(?:\s+(?:sobre|de|do|da))?|pesquis(?:e|ar|a)|procur(?:e|ar|a)|busque|buscar|busca|defin[ae]|defini[cç][aã]o\s+de|significado\s+de|sobre)\s+",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -198,7 +205,7 @@ public static class BuscaWeb
         // Runs a search that returns up to four pages, each with its plain-text intro extract and
         // full URL, following redirects.
         using var corpo = await PegarAsync(
-            "https://" + lang + ".wikipedia.org/w/api.php?action=query&format=json&generator=search&gsrsearch="
+            Endereco(lang) + "/w/api.php?action=query&format=json&generator=search&gsrsearch="
             + Uri.EscapeDataString(termo) + "&gsrlimit=4&prop=extracts%7Cinfo&exintro=1&explaintext=1&inprop=url&redirects=1", ct);
         if (corpo == null || !corpo.RootElement.TryGetProperty("query", out var query) || !query.TryGetProperty("pages", out var pages))
             return null;
@@ -221,7 +228,7 @@ public static class BuscaWeb
             if (tk.Count == 0 || !tk.Any(w => ContemPalavra(baseTitulo, w))) continue;
             var url = p.TryGetProperty("fullurl", out var u) ? u.GetString() : null;
             // When the API gives no fullurl, the link is built from the escaped title.
-            return new Achado(titulo, url ?? "https://" + lang + ".wikipedia.org/wiki/" + Uri.EscapeDataString(titulo), texto, lang);
+            return new Achado(titulo, url ?? Endereco(lang) + "/wiki/" + Uri.EscapeDataString(titulo), texto, lang);
         }
         return null;
     }
@@ -231,7 +238,7 @@ public static class BuscaWeb
     {
         // Opensearch returns an array whose second element lists the suggested titles; anything
         // shorter than two elements is treated as no suggestion.
-        using var corpo = await PegarAsync("https://" + lang + ".wikipedia.org/w/api.php?action=opensearch&format=json&limit=3&search="
+        using var corpo = await PegarAsync(Endereco(lang) + "/w/api.php?action=opensearch&format=json&limit=3&search="
             + Uri.EscapeDataString(termo), ct);
         if (corpo == null || corpo.RootElement.ValueKind != JsonValueKind.Array || corpo.RootElement.GetArrayLength() < 2) return null;
         var pedido = Norm(termo);
@@ -417,7 +424,7 @@ public static class BuscaWeb
     {
         // Asks for the parsed HTML of section 0 (the lead) with edit links and the table of
         // contents disabled; formatversion=2 makes "text" a plain string.
-        using var corpo = await PegarAsync("https://" + lang + ".wikipedia.org/w/api.php?action=parse&format=json&formatversion=2&page="
+        using var corpo = await PegarAsync(Endereco(lang) + "/w/api.php?action=parse&format=json&formatversion=2&page="
             + Uri.EscapeDataString(titulo) + "&prop=text&section=0&redirects=1&disableeditsection=1&disabletoc=1", ct);
         // Returns an empty string on any missing part, which tells Montar to use the plain
         // extract.
