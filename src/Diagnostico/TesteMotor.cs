@@ -45,20 +45,22 @@ public static class TesteMotor
         foreach (var e in entradas)
         {
             string s;
+            string? casou = null;
             try
             {
                 motor.ResetarFoco();                 // cada pergunta do zero
                 s = motor.Responder(e.modelo, e.pergunta);
                 // A newline follows the marker, so "[md]# T" becomes "[md]\n# T".
                 if (s.StartsWith("[md]", StringComparison.Ordinal)) s = "[md]\n" + s[4..];
+                casou = motor.Motor(e.modelo).UltimoCasamento;
             }
             catch (Exception ex)
             {
                 s = "ERRO: " + ex.GetType().Name + ": " + ex.Message;
             }
-            // The output keys are modelo, pergunta, resposta and casou. casou is read from the
-            // named model's engine even after an exception.
-            respostas.Add(new { e.modelo, e.pergunta, resposta = s, casou = motor.Motor(e.modelo).UltimoCasamento });
+            // The output keys are modelo, pergunta, resposta and casou. casou stays null after an
+            // exception, so a model without a bank does not throw again here.
+            respostas.Add(new { e.modelo, e.pergunta, resposta = s, casou });
         }
         File.WriteAllText(arquivoSaida, JsonSerializer.Serialize(respostas));
         return 0;
