@@ -17,7 +17,7 @@ public class HtmlTextoTestes
     public void CopiarGuardaOCodigoEOuvirDizCodigo()
     {
         var copia = HtmlTexto.Extrair(Resposta, true);
-        Assert.Contains("Veja & use:", copia);
+        Assert.Contains("Veja & use:\n\n• um\n• dois\n\n", copia);
         Assert.Contains("print(1)", copia);
         Assert.DoesNotContain("grafico", copia);
 
