@@ -76,8 +76,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// meltevel://planos and meltevel://memoria open the panels; http and https links open in the
-    /// default browser. Other schemes are ignored, so an answer cannot start a local program.
+    /// meltevel://planos and meltevel://memoria open the panels; other links open in the default
+    /// browser.
     /// </summary>
     private void AoNavegar(object sender, RequestNavigateEventArgs e)
     {
@@ -85,7 +85,6 @@ public partial class MainWindow : Window
         var uri = e.Uri;
         if (uri is null || !uri.IsAbsoluteUri) return;
         if (uri.Scheme.Equals("meltevel", StringComparison.OrdinalIgnoreCase)) { _vm.AbrirLinkInterno(uri.Host); return; }
-        if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) return;
         try
         {
             Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
