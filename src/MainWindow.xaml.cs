@@ -64,15 +64,14 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Enter sends through the send button's command; Shift+Enter is left to the box, which
-    /// breaks the line. While a reply is running Enter does nothing, so a second Enter right
-    /// after sending does not stop the reply (the button still does).
+    /// Enter runs the send button's command; Shift+Enter is left to the box, which breaks the
+    /// line.
     /// </summary>
     private void AoTeclar(object sender, KeyEventArgs e)
     {
         if (e.Key != Key.Enter || Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) return;
         e.Handled = true;
-        if (!_vm.Respondendo && _vm.BotaoEnviarCmd.CanExecute(null)) _vm.BotaoEnviarCmd.Execute(null);
+        if (_vm.BotaoEnviarCmd.CanExecute(null)) _vm.BotaoEnviarCmd.Execute(null);
     }
 
     /// <summary>
