@@ -232,8 +232,9 @@ public sealed class ChatViewModel : ObservableObject
         set
         {
             // The CollectionChanged handler follows the current conversation, so only its message
-            // changes update TemMensagens and the context panel.
-            if (_atual is not null) _atual.Mensagens.CollectionChanged -= AoMudarMensagens;
+            // changes update TemMensagens and the context panel. Setting the conversation already
+            // current changes nothing, so its handler stays hooked.
+            if (_atual is not null && _atual != value) _atual.Mensagens.CollectionChanged -= AoMudarMensagens;
             if (!Definir(ref _atual, value)) return;
             if (_atual is not null) _atual.Mensagens.CollectionChanged += AoMudarMensagens;
             // After a switch the motor's focus is reset and any speech is stopped, so neither
