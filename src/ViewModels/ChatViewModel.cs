@@ -607,9 +607,11 @@ public sealed class ChatViewModel : ObservableObject
 
         var resposta = new Mensagem(false, "") { Digitando = true, Animar = true };
         // The typing animation raises Escrevendo after the motor returns, which keeps Respondendo
-        // and the stop button in step.
+        // and the stop button in step. When the writing ends, Animar is cleared, so a reply types
+        // only the first time it is shown and a rebuilt bubble is drawn whole.
         resposta.PropertyChanged += (_, e) =>
         {
+            if (e.PropertyName == nameof(Mensagem.Escrevendo) && !resposta.Escrevendo) resposta.Animar = false;
             if (e.PropertyName == nameof(Mensagem.Escrevendo)) { Avisar(nameof(Respondendo)); CommandManager.InvalidateRequerySuggested(); }
         };
         _respostaAtual = resposta;
