@@ -714,9 +714,10 @@ public sealed class ChatViewModel : ObservableObject
         if (r is null) return;
         if (Ocupado)
         {
-            // Ainda está pensando/pesquisando: aborta e tira a bolha.
+            // Ainda está pensando/pesquisando: aborta e tira a bolha da conversa que a tem, que
+            // pode não ser a que está aberta.
             _cancelar?.Cancel();
-            _atual?.Mensagens.Remove(r);
+            Conversas.FirstOrDefault(c => c.Mensagens.Contains(r))?.Mensagens.Remove(r);
             _respostaAtual = null;
             Ocupado = false;   // reativa a caixa de imediato
             Salvar();
