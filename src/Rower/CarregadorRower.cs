@@ -35,7 +35,7 @@ public static class CarregadorRower
             Padrao = Lista(root, "padrao"),
             Extra = root.TryGetProperty("extra", out var e) && e.ValueKind == JsonValueKind.String
                 ? e.GetString() : null,
-            Itens = root.TryGetProperty("itens", out var it) ? LerItens(it) : new List<ItemRower>(),
+            Itens = root.TryGetProperty("itens", out var it) && it.ValueKind == JsonValueKind.Array ? LerItens(it) : new List<ItemRower>(),
         };
     }
 

@@ -119,8 +119,9 @@ public sealed class RowerEngine {
             if (refinado is not null && !refinado.Falso) {
                 // A closing option ends the focus, and an option with its own options becomes the
                 // new focus. Any other option keeps the current focus, so the user can pick
-                // several sibling options in a row.
+                // several sibling options in a row. The option's memory is stored as for any match.
                 _focoAtual = _opcoesFimFoco.Contains(refinado) ? null : _opcoesDoItem.ContainsKey(refinado) ? refinado : foco;
+                Lembrar(refinado, nomeIA);
                 return Finalizar(refinado, nomeSeguro);
             }
             // No usable option was found, so the focus is dropped and the question falls through
