@@ -2,10 +2,10 @@
  * Checks a Python file on request: after confirming the file exists, ends in .py and the question
  * contains a request word, it finds a Python interpreter and parses the code with it. Each
  * reported syntax error goes to Consertar, which edits the in-memory line list, and parsing
- * repeats until the code is valid, an error has no repair or 25 passes are used. Estilo then
- * rewrites a few patterns and collects warnings into the same lists. The file is written only when
- * no error is left pending and something changed, after the original is copied to a backup. Every
- * outcome comes back as HTML.
+ * repeats until the code is valid, an error has no repair or 25 repairs are used; an error still
+ * reported after them is left pending. Estilo then rewrites a few patterns and collects warnings
+ * into the same lists. The file is written only when no error is left pending and something
+ * changed, after the original is copied to a backup. Every outcome comes back as HTML.
  */
 using System.Diagnostics;
 using System.IO;
@@ -61,15 +61,15 @@ public static class AnaliseDePython
         var corrigidos = new List<string>();
         string? pendencia = null;
 
-        for (int passo = 0; passo < 25; passo++)   // um bug por vez
+        for (int passo = 0; passo <= 25; passo++)   // um bug por vez; a última leitura só confere
         {
             var erro = Sintaxe(python, string.Join("\n", linhas));
             if (erro is null) break;
             var (numero, msg) = erro.Value;
 
-            string? feito = Consertar(linhas, numero, msg);
-            // An error with no repair ends the loop, and pendencia then blocks both Estilo and any
-            // write.
+            string? feito = passo < 25 ? Consertar(linhas, numero, msg) : null;
+            // An error with no repair, or one still left after 25 repairs, ends the loop, and
+            // pendencia then blocks both Estilo and any write.
             if (feito is null) { pendencia = $"linha {numero}: {msg}"; break; }
             corrigidos.Add(feito);
         }

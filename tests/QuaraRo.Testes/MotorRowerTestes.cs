@@ -126,6 +126,13 @@ public sealed class MotorRowerTestes : IDisposable
         Assert.Equal("x = (1,\n", File.ReadAllText(quebrado));
         Assert.False(File.Exists(quebrado + ".bak"));
 
+        // More Python 2 prints than repair passes: the last one is still an error, so nothing is written.
+        var longo = Path.Combine(_pasta, "longo.py");
+        var prints = string.Concat(Enumerable.Range(1, 26).Select(i => $"print {i}\n"));
+        File.WriteAllText(longo, prints);
+        Assert.Contains("Não mexi no arquivo original", _motor.Responder("deluxe23w", "corrige os bugs", longo));
+        Assert.Equal(prints, File.ReadAllText(longo));
+
         var texto = Path.Combine(_pasta, "notas.txt");
         File.WriteAllText(texto, "oi");
         Assert.Contains("só leio arquivos de <strong>Python</strong>", _motor.Responder("deluxe23w", "verifique os bugs", texto));
