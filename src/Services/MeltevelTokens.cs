@@ -32,14 +32,14 @@ public sealed class MeltevelTokens : ObservableObject
     {
         _config = config;
         _agora = agoraUtc ?? (() => DateTime.UtcNow);
-        // The plan sync runs first and clears spend and window start, but not BloqueadoEmMs. A
-        // block still under five hours old then survives, measured from its own time.
+        // The plan sync runs first and clears spend, window start and block, so a block left on
+        // another plan does not carry over.
         SincronizarUsoComPlano();
         GarantirRenovacao();   // reinício do app no meio de uma janela preserva o que falta
     }
 
-    /// <summary>Se o uso salvo é de outro plano, zera o gasto e a janela e passa a contar
-    /// no plano atual.</summary>
+    /// <summary>Se o uso salvo é de outro plano, zera o gasto, a janela e o bloqueio e passa a
+    /// contar no plano atual.</summary>
     private void SincronizarUsoComPlano()
     {
         // Compares against the normalized name, so a saved "Go" and a current "Meltevel Go" are
@@ -48,6 +48,7 @@ public sealed class MeltevelTokens : ObservableObject
         _config.Dados.UsoPlano = Plano;
         _config.Dados.TokensGastos = 0;
         _config.Dados.JanelaInicioMs = 0;
+        _config.Dados.BloqueadoEmMs = 0;
         _config.Salvar();
     }
 

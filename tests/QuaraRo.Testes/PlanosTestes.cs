@@ -77,9 +77,13 @@ public sealed class PlanosTestes : IDisposable
         var tokens = Abrir();
         tokens.TentarGastar(250);
         Assert.Equal(1, tokens.Gastos);
+        for (var i = 0; i < 20; i++) tokens.TentarGastar(250);
+        Assert.True(tokens.Bloqueado);
 
-        // Paid plans count the model's weight, starting again from zero in the new unit.
+        // Paid plans count the model's weight, starting again from zero in the new unit; an
+        // upgrade at the limit, as its message advises, is no longer blocked.
         tokens.DefinirPlano("Meltevel Extended");
+        Assert.False(tokens.Bloqueado);
         Assert.True(tokens.TentarGastar(1200));
         Assert.Equal((1200, 1, "Uso: 1%"), (tokens.Gastos, tokens.UsoPct, tokens.TextoUso));
         Assert.Equal(1200, Abrir().Gastos);
