@@ -2,8 +2,8 @@
  * Splits a code sample into consecutive typed pieces and maps each type to a shared brush.
  * Tokenizar walks the text once from left to right. At each position it tries, in a fixed
  * priority, an HTML comment, a whole HTML tag (handed to Marca), a block comment, a line comment,
- * a string, a number and a word. Anything else collects as plain text until the next coloured
- * piece. The language name only selects which of those rules apply and which line-comment markers
+ * a string, a number and a word; for HTML, XML and SVG only the first two. Anything else collects
+ * as plain text until the next coloured piece. The language name only selects which of those rules apply and which line-comment markers
  * count. CorDe then turns each piece's type into a frozen brush that Pinc creates once per colour
  * and reuses afterwards.
  */
@@ -168,6 +168,9 @@ internal static class RealceDeCodigo
                     continue;
                 }
             }
+
+            // HTML/XML fica só com marcação: o texto fora das tags e dos comentários sai normal.
+            if (htmlMode) { baseTexto.Append(c); i++; continue; }
 
             // Bloco /* ... */.
             if (escapar && c == '/' && i + 1 < src.Length && src[i + 1] == '*')
