@@ -94,12 +94,12 @@ public sealed class RespostaView : ContentControl
     private void Reconstruir()
     {
         var h = Html;
-        // An empty answer just clears the content.
-        if (string.IsNullOrEmpty(h)) { Content = null; return; }
+        // Cancelo a construção anterior antes de começar a nova (ou de limpar).
+        _construtor?.Cancelar();
+        // An empty answer just clears the content, and the cancelled build is no longer typing.
+        if (string.IsNullOrEmpty(h)) { Content = null; if (Escrevendo) Escrevendo = false; return; }
         try
         {
-            // Cancelo a construção anterior antes de começar a nova.
-            _construtor?.Cancelar();
             var construtor = new ConstrutorHtml(Animar);
             _construtor = construtor;
             // The check stops a build that was already replaced from clearing Escrevendo for the
