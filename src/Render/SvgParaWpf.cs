@@ -442,14 +442,15 @@ namespace QuaraRo.Render
             if (a.TextAnchor == "middle") x -= w / 2;
             else if (a.TextAnchor == "end") x -= w;
             Canvas.SetLeft(t, x);
-            // The top is moved up by BaselineOffset so that y marks the baseline, as it does in
-            // SVG.
-            Canvas.SetTop(t, y - t.BaselineOffset);
+            // The top is moved up by the font's baseline (a fraction of the em) so that y marks the
+            // baseline, as it does in SVG.
+            Canvas.SetTop(t, y - t.FontFamily.Baseline * t.FontSize);
             Transformar(t, no);
             destino.Children.Add(t);
         }
 
-        // SVG escreve transform em ordem para a direita; RenderTransform compoe para baixo
+        // SVG aplica a lista da direita para a esquerda; TransformGroup aplica os filhos em ordem,
+        // por isso cada chamada entra na frente das anteriores.
         private static void Transformar(UIElement e, HtmlNode no)
         {
             // Each name(args) call is read in order and its numbers split out; unknown names or
@@ -465,24 +466,33 @@ namespace QuaraRo.Render
                 switch (m.Groups[1].Value.ToLowerInvariant())
                 {
                     case "translate" when nums.Length >= 1:
-                        grupo.Children.Add(new TranslateTransform(nums[0], nums.Length > 1 ? nums[1] : 0));
+                        grupo.Children.Insert(0, new TranslateTransform(nums[0], nums.Length > 1 ? nums[1] : 0));
                         break;
                     // A single scale factor applies to both axes, and rotate with three numbers
                     // turns around the given point.
                     case "scale" when nums.Length >= 1:
-                        grupo.Children.Add(new ScaleTransform(nums[0], nums.Length > 1 ? nums[1] : nums[0]));
+                        grupo.Children.Insert(0, new ScaleTransform(nums[0], nums.Length > 1 ? nums[1] : nums[0]));
                         break;
                     case "rotate" when nums.Length >= 1:
-                        grupo.Children.Add(nums.Length >= 3 ? new RotateTransform(nums[0], nums[1], nums[2]) : new RotateTransform(nums[0]));
+                        grupo.Children.Insert(0, nums.Length >= 3 ? new RotateTransform(nums[0], nums[1], nums[2]) : new RotateTransform(nums[0]));
                         break;
                     // The six values map in order onto M11, M12, M21, M22, OffsetX and OffsetY,
                     // which matches the a to f layout of an SVG matrix.
                     case "matrix" when nums.Length >= 6:
-                        grupo.Children.Add(new MatrixTransform(nums[0], nums[1], nums[2], nums[3], nums[4], nums[5]));
+                        grupo.Children.Insert(0, new MatrixTransform(nums[0], nums[1], nums[2], nums[3], nums[4], nums[5]));
                         break;
                 }
             }
-            if (grupo.Children.Count > 0) e.RenderTransform = grupo;
+            if (grupo.Children.Count == 0) return;
+            // RenderTransform works around the element's own corner, which sits at Canvas.Left/Top
+            // (unset counts as 0); moving that corner to the user-space origin and back around the
+            // calls makes them work around the origin, as in SVG.
+            double esquerda = Canvas.GetLeft(e), topo = Canvas.GetTop(e);
+            if (double.IsNaN(esquerda)) esquerda = 0;
+            if (double.IsNaN(topo)) topo = 0;
+            grupo.Children.Insert(0, new TranslateTransform(esquerda, topo));
+            grupo.Children.Add(new TranslateTransform(-esquerda, -topo));
+            e.RenderTransform = grupo;
         }
 
         /// <summary>
