@@ -69,9 +69,10 @@ internal static class SvgPath
                 else
                 {
                     // repetição implícita: L após M, l após m
-                    if (comando == ' ') return null;
+                    if (comando is ' ' or 'Z' or 'z') return null;
                     // "M10 10 20 20" moves to (10,10) and then draws a line to (20,20); "L1 1 2 2"
-                    // draws two lines. A number before any letter rejects the path.
+                    // draws two lines. A number before any letter, or right after a close (which
+                    // reads none), rejects the path.
                     c = comando == 'M' ? 'L' : comando == 'm' ? 'l' : comando;
                 }
 
