@@ -147,10 +147,10 @@ public sealed class VidroReal : Grid
             if (fonte is not UIElement ui) continue;
             Point origem;
             // TranslatePoint throws when the two elements share no tree, and that layer is then
-            // skipped for this pass.
+            // skipped for this pass. The point is in the source's own coordinates, the same ones
+            // as the viewbox, so the source's offset in its parent is not added.
             try { origem = TranslatePoint(new Point(0, 0), ui); }
             catch (InvalidOperationException) { continue; }
-            origem += VisualTreeHelper.GetOffset(fonte);
 
             // A 200x100 panel at (50,40) in the source with padding 33 samples the region (17,7)
             // to (283,173), a size of 266x166.
