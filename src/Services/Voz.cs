@@ -1,8 +1,8 @@
 /*
  * Reads text aloud through System.Speech, using an enabled Portuguese voice picked the first time
  * one is needed. The synthesizer is created lazily, once, and kept until Dispose. The callback
- * given to Falar is stored and runs once, when speech completes or when Parar cancels it. It runs
- * on the WPF dispatcher when an Application exists, otherwise directly.
+ * given to Falar is stored and runs once, when its own speech completes or when Parar cancels it.
+ * It runs on the WPF dispatcher when an Application exists, otherwise directly.
  */
 using System.Speech.Synthesis;
 using QuaraRo.Rower;
@@ -20,6 +20,8 @@ public sealed class Voz : IDisposable
 {
     private SpeechSynthesizer? _sintetizador;
     private Action? _aoTerminar;
+    /// <summary>A fala em curso; a conclusão de uma fala já cancelada não a encerra.</summary>
+    private Prompt? _falando;
     /// <summary>
     /// Set before the try, so a failing synthesizer creation is never retried.
     /// </summary>
@@ -59,8 +61,9 @@ public sealed class Voz : IDisposable
                 _temVoz = true;
             }
 
-            // Attached even when no voice was chosen; completion always ends in Terminou.
-            _sintetizador.SpeakCompleted += (_, _) => Terminou();
+            // Attached even when no voice was chosen; only the completion of the current speech
+            // ends in Terminou, since a cancelled one may report it after a new one started.
+            _sintetizador.SpeakCompleted += (_, e) => { if (e.Prompt == _falando) Terminou(); };
         }
         catch
         {
@@ -85,7 +88,7 @@ public sealed class Voz : IDisposable
         _aoTerminar = aoTerminar;
         try
         {
-            _sintetizador.SpeakAsync(limpo);
+            _falando = _sintetizador.SpeakAsync(limpo);
             return true;
         }
         catch
@@ -100,8 +103,8 @@ public sealed class Voz : IDisposable
     {
         if (_sintetizador == null) return;
         try { _sintetizador.SpeakAsyncCancelAll(); } catch { }
-        // SpeakCompleted may still fire after the cancel, but the callback is already cleared, so
-        // it runs only once.
+        // SpeakCompleted of the cancelled speech may still fire after the cancel; it is not the
+        // current speech, so it runs no callback, not even the next Falar's.
         Terminou();
     }
 
