@@ -75,7 +75,8 @@ internal static class Js
         BigInteger q = (2 * n + d) / (2 * d);
         string s = q.ToString(CultureInfo.InvariantCulture).PadLeft(casas + 1, '0');
         string resto = casas == 0 ? s : s[..^casas] + "." + s[^casas..];
-        return (neg && !q.IsZero ? "-" : "") + resto;
+        // As in JS, any negative input keeps its sign, even when it rounds to zero; -0 does not.
+        return (v < 0 ? "-" : "") + resto;
     }
 
     /// <summary>

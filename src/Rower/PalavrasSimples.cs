@@ -26,7 +26,7 @@ internal static class PalavrasSimples
     {
         ["denominado"] = "chamado", ["denominada"] = "chamada", ["denominados"] = "chamados", ["denominadas"] = "chamadas",
         ["denomina"] = "chama", ["denominam"] = "chamam", ["denominar"] = "chamar", ["denominou"] = "chamou",
-        ["interrompeu"] = "acabou", ["interrompe"] = "para", ["interromper"] = "parar", ["interrompido"] = "parado",
+        ["interrompeu"] = "parou", ["interrompe"] = "para", ["interromper"] = "parar", ["interrompido"] = "parado",
         ["interrompida"] = "parada", ["interrupção"] = "parada", ["interrompem"] = "param",
         ["utilizar"] = "usar", ["utiliza"] = "usa", ["utilizam"] = "usam", ["utilizado"] = "usado",
         ["utilizada"] = "usada", ["utilizados"] = "usados", ["utilizadas"] = "usadas", ["utilizando"] = "usando",

@@ -141,14 +141,14 @@ public sealed class RowerEngine {
             // keyed on the greeting itself can answer. Otherwise the greeting message is shown.
             if (resto.Length < 3) {
                 var comFoco = BuscarEmItens(pergunta);
-                _focoAtual = comFoco is not null && _opcoesDoItem.ContainsKey(comFoco) ? comFoco : null;
+                _focoAtual = comFoco is not null && !comFoco.Falso && _opcoesDoItem.ContainsKey(comFoco) ? comFoco : null;
                 return Finalizar(comFoco is not null && !comFoco.Falso ? comFoco : new Candidato(new[] { saudacaoMsg }), nomeSeguro);
             }
             // The remainder goes through the same generator and item search as a plain question.
             var apos = ResponderConteudo(resto);
-            // The greeting and the answer are joined by a blank line. This path leaves the focus
-            // unset.
-            if (apos is not null && !apos.Falso) { Lembrar(apos, nomeIA); return PreencherNome(saudacaoMsg, nomeSeguro) + "\n\n" + Finalizar(apos, nomeSeguro); }
+            // The greeting and the answer are joined by a blank line, both under the preferences,
+            // with the prefix only before the greeting. This path leaves the focus unset.
+            if (apos is not null && !apos.Falso) { Lembrar(apos, nomeIA); return Finalizar(new Candidato(new[] { saudacaoMsg }), nomeSeguro) + "\n\n" + Finalizar(apos, nomeSeguro, false); }
             // The remainder matched nothing, so only the greeting is returned, and it is not
             // counted as a default reply.
             return Finalizar(new Candidato(new[] { saudacaoMsg }), nomeSeguro);
@@ -197,11 +197,12 @@ public sealed class RowerEngine {
 
     /// <summary>
     /// A reading plan takes precedence over the variants. The name is filled before preferences
-    /// run, so the prefix and emoji rules see the final text.
+    /// run, so the prefix and emoji rules see the final text. Without comPrefixo, as for an answer
+    /// placed after a greeting, the prefix is left out.
     /// </summary>
-    private string Finalizar(Candidato c, string nomeSeguro) {
+    private string Finalizar(Candidato c, string nomeSeguro, bool comPrefixo = true) {
         var bruta = c.Leitura is not null ? MontarLeitura(c.Leitura) : Sortear(c.Variantes)!;
-        string original = AplicarPreferencias(PreencherNome(bruta, nomeSeguro));
+        string original = AplicarPreferencias(PreencherNome(bruta, nomeSeguro), comPrefixo);
         var t = original.Trim();
         // A leading [md] marker, which AplicarPreferencias keeps, sends the rest through the
         // markdown converter. Otherwise the untrimmed text is returned.
@@ -387,8 +388,8 @@ public sealed class RowerEngine {
         return m.Groups[1].Value + (char.IsUpper(m.Groups[2].Value[0]) ? char.ToUpperInvariant(simples[0]) + simples[1..] : simples);
     });
 
-    /// Fora de blocos e código inline: simplifica palavras, remove ou dosa emojis e acrescenta o prefixo.
-    private string AplicarPreferencias(string original) {
+    /// Fora de blocos e código inline: simplifica palavras, remove ou dosa emojis e, com <paramref name="comPrefixo"/>, acrescenta o prefixo.
+    private string AplicarPreferencias(string original, bool comPrefixo = true) {
         if (!_aplicaPreferencias) return original;
         var pref = LerPreferencias();
         if (pref.Nenhuma) return original;
@@ -408,7 +409,7 @@ public sealed class RowerEngine {
         }
         // The prefix is added as its own markdown paragraph, or as an escaped HTML paragraph for
         // non-markdown replies.
-        if (pref.Prefixo.Length > 0) texto = (ehMd ? pref.Prefixo + "\n\n" : "<p>" + EscaparHtml(pref.Prefixo) + "</p>") + texto;
+        if (pref.Prefixo.Length > 0 && comPrefixo) texto = (ehMd ? pref.Prefixo + "\n\n" : "<p>" + EscaparHtml(pref.Prefixo) + "</p>") + texto;
         return (ehMd ? "[md]" : "") + texto;
     }
 

@@ -159,7 +159,10 @@ public static class RowerExtras
             string flags = variacao > 180 ? "1" : "0";
             string ponto1 = $"{Fixo(cx + r * Math.Cos(ang * Math.PI / 180), 1)},{Fixo(cy + r * Math.Sin(ang * Math.PI / 180), 1)}";
             string ponto2 = $"{Fixo(cx + r * Math.Cos(fim * Math.PI / 180), 1)},{Fixo(cy + r * Math.Sin(fim * Math.PI / 180), 1)}";
-            paths.Append($@"<path d=""M{Num(cx)},{Num(cy)} L{ponto1} A{Num(r)},{Num(r)} 0 {flags} 1 {ponto2} Z"" fill=""{cor}""></path>");
+            // A slice of the whole circle has its arc end on its start, which draws nothing, so it
+            // is a circle instead.
+            paths.Append(variacao >= 360 ? $@"<circle cx=""{Num(cx)}"" cy=""{Num(cy)}"" r=""{Num(r)}"" fill=""{cor}""></circle>"
+                : $@"<path d=""M{Num(cx)},{Num(cy)} L{ponto1} A{Num(r)},{Num(r)} 0 {flags} 1 {ponto2} Z"" fill=""{cor}""></path>");
             // The legend shows each value's rounded share of the total unless the values are
             // already percentages.
             long percentualArredondado = (long)Js.Arredondar(fatia * 100);
