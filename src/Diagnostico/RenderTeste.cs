@@ -205,9 +205,9 @@ public static class RenderTeste
             falhas++;
             sb.AppendLine("ERRO NO TESTE: " + e);
         }
-        // The report is written whatever happened. The exit code is 1 if any answer failed or if
-        // collecting the answers threw.
-        File.WriteAllText(saida, sb.ToString());
+        // The report is written whatever happened, when a path was given. The exit code is 1 if
+        // any answer failed or if collecting the answers threw.
+        if (saida is not null) File.WriteAllText(saida, sb.ToString());
         return falhas > 0 ? 1 : 0;                       // código de saída
     }
 

@@ -82,7 +82,8 @@ internal static class CaixaDeCodigo
 
         botaoCopiar.Click += (_, _) =>
         {
-            Copiar(codigo);
+            // Nothing was copied, so the button does not claim it.
+            if (!Copiar(codigo)) return;
 
             // Feedback rápido no próprio botão – igual ao "Copiado ✓" do Gemini.
             rotuloCopiar.Text = "Copiado ✓";
@@ -168,17 +169,19 @@ internal static class CaixaDeCodigo
         };
     }
 
-    private static void Copiar(string texto)
+    private static bool Copiar(string texto)
     {
         try
         {
             // copy: true asks for the data to stay on the clipboard after the application closes;
-            // any exception is swallowed, so a click never crashes the window.
+            // any exception is swallowed and reported as false, so a click never crashes the window.
             Clipboard.SetDataObject(texto, copy: true);
+            return true;
         }
         catch
         {
-            // Área de transferência indisponível no momento: nada de errado acontece.
+            // Área de transferência indisponível no momento: nada foi copiado.
+            return false;
         }
     }
 

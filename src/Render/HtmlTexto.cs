@@ -44,7 +44,10 @@ public static class HtmlTexto
         {
             case HtmlNodeType.Text:
                 var t = HtmlEntity.DeEntitize(((HtmlTextNode)no).Text);
-                sb.Append(pre ? t : EspacosHtml.Replace(t, " "));
+                // Outside pre, collapsed whitespace at the start of a line is dropped, so the
+                // indentation between blocks adds no space and no blank line.
+                var s = EspacosHtml.Replace(t, " ");
+                sb.Append(pre ? t : sb.Length == 0 || sb[^1] == '\n' ? s.TrimStart() : s);
                 return;
 
             case HtmlNodeType.Document:
