@@ -243,19 +243,25 @@ public sealed class MemoriaMeltevel : ObservableObject, Rower.IMemoriaRower
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             if (a == null) return;
             _apelido = a.Apelido ?? "";
-            // Lines with an unknown type or null text are skipped, and a null param becomes empty.
-            // Any error discards everything read so far and leaves the memory empty.
-            foreach (var l in a.Funcoes.Where(l => Tipos.ContainsKey(l.Tipo) && l.Texto != null))
+            // Null entries, lines with an unknown or null type and lines with null text are
+            // skipped, and a null param becomes empty.
+            foreach (var l in (a.Funcoes ?? new()).Where(l => l?.Tipo != null && Tipos.ContainsKey(l.Tipo) && l.Texto != null))
                 _linhas.Add(new FuncaoMemoria(l.Tipo, l.Param ?? "", l.Texto));
         }
-        catch { _apelido = ""; _linhas.Clear(); }
+        catch
+        {
+            // A file that cannot be read leaves the memory empty; a copy of it is kept beside it,
+            // so the next save does not lose the stored nickname and lines.
+            _apelido = ""; _linhas.Clear();
+            try { File.Copy(_arquivo, _arquivo + ".bak", true); } catch { }
+        }
     }
 
     private void Salvar()
     {
         string json;
-        // The JSON is built under the lock for a consistent snapshot. The file write happens after
-        // the lock is released, and Gravar ignores write failures.
+        // The JSON is built and written under the lock, so saves from two threads reach the file in
+        // the order of their snapshots and the newest wins. Gravar ignores write failures.
         lock (_trava)
         {
             json = JsonSerializer.Serialize(new Arquivo
@@ -263,8 +269,8 @@ public sealed class MemoriaMeltevel : ObservableObject, Rower.IMemoriaRower
                 Apelido = _apelido,
                 Funcoes = _linhas.Select(l => new Linha { Tipo = l.Tipo, Param = l.Param, Texto = l.Texto }).ToList(),
             }, Opcoes);
+            Configuracao.Gravar(_arquivo, json);
         }
-        Configuracao.Gravar(_arquivo, json);
     }
 
     private static readonly JsonSerializerOptions Opcoes = new() { WriteIndented = true };
