@@ -3,9 +3,9 @@
  * Tokenizar walks the text once from left to right. At each position it tries, in a fixed
  * priority, an HTML comment, a whole HTML tag (handed to Marca), a block comment, a line comment,
  * a string, a number and a word; for HTML, XML and SVG only the first two. Anything else collects
- * as plain text until the next coloured piece. The language name only selects which of those rules apply and which line-comment markers
- * count. CorDe then turns each piece's type into a frozen brush that Pinc creates once per colour
- * and reuses afterwards.
+ * as plain text until the next coloured piece. The language name only selects which of those rules
+ * apply and which line-comment markers count. CorDe then turns each piece's type into a frozen
+ * brush that Pinc creates once per colour and reuses afterwards.
  */
 using System;
 using System.Collections.Generic;
