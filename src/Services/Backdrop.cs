@@ -34,8 +34,8 @@ public static class Backdrop
     public static void Aplicar(Window janela, Tipo tipo = Tipo.Acrilico)
     {
         var hwnd = new WindowInteropHelper(janela).EnsureHandle();
-        if (HwndSource.FromHwnd(hwnd) is { CompositionTarget: { } cible })
-            cible.BackgroundColor = Colors.Transparent;   // área de cliente transparente sobre o que o DWM pinta
+        if (HwndSource.FromHwnd(hwnd) is { CompositionTarget: { } alvo })
+            alvo.BackgroundColor = Colors.Transparent;   // área de cliente transparente sobre o que o DWM pinta
 
         int escuro = 1;               // modo escuro imersivo
         int arredondado = 2;          // cantos arredondados do Windows 11 (ROUND)
