@@ -68,16 +68,16 @@ namespace QuaraRo.Render
             // The outer canvas of the same size is what the Viewbox holds; the origin shift lives
             // only in the inner canvas's RenderTransform, which does not change the laid-out size
             // the Viewbox scales.
-            var invisivel = new Canvas { Width = larg, Height = alt };
-            invisivel.Children.Add(raiz);
+            var externo = new Canvas { Width = larg, Height = alt };
+            externo.Children.Add(raiz);
 
             // Drawing starts from default presentation values, and each child merges its own
             // settings on top of its parent's.
             Filhos(svg, raiz, ctx, new Apresentacao());
 
-            var apela = new Viewbox
+            var caixa = new Viewbox
             {
-                Child = invisivel,
+                Child = externo,
                 Stretch = Stretch.Uniform,
                 StretchDirection = StretchDirection.DownOnly
             };
@@ -86,9 +86,9 @@ namespace QuaraRo.Render
             // fills a t by t box while keeping its aspect ratio.
             if (tamanhoFixo is { } t)
             {
-                apela.Width = apela.Height = t;
-                apela.StretchDirection = StretchDirection.Both;
-                return apela;
+                caixa.Width = caixa.Height = t;
+                caixa.StretchDirection = StretchDirection.Both;
+                return caixa;
             }
 
             // The width cap comes from a CSS max-width, else from a width attribute that is not a
@@ -98,12 +98,12 @@ namespace QuaraRo.Render
             var wAttr = svg.GetAttributeValue("width", "");
             if (teto is null && wAttr.Length > 0 && !wAttr.EndsWith('%'))
                 teto = Numero(wAttr, larg);
-            apela.MaxWidth = teto ?? larg;
+            caixa.MaxWidth = teto ?? larg;
             // Any margin value containing auto centres the drawing; every other margin leaves it
             // on the left.
-            apela.HorizontalAlignment = (css.GetValueOrDefault("margin", "")).Contains("auto", StringComparison.OrdinalIgnoreCase)
+            caixa.HorizontalAlignment = css.GetValueOrDefault("margin", "").Contains("auto", StringComparison.OrdinalIgnoreCase)
                 ? HorizontalAlignment.Center : HorizontalAlignment.Left;
-            return apela;
+            return caixa;
         }
 
         /// <summary>
@@ -196,10 +196,10 @@ namespace QuaraRo.Render
             {
                 Fill = Bruto("fill") ?? pai.Fill,
                 Stroke = Bruto("stroke") ?? pai.Stroke,
-                StrokeWidth = IaPx(Bruto("stroke-width"), pai.StrokeWidth),
-                FillOpacity = IaPx(Bruto("fill-opacity"), pai.FillOpacity),
-                StrokeOpacity = IaPx(Bruto("stroke-opacity"), pai.StrokeOpacity),
-                FontSize = IaPx(Bruto("font-size"), pai.FontSize),
+                StrokeWidth = LerPx(Bruto("stroke-width"), pai.StrokeWidth),
+                FillOpacity = LerPx(Bruto("fill-opacity"), pai.FillOpacity),
+                StrokeOpacity = LerPx(Bruto("stroke-opacity"), pai.StrokeOpacity),
+                FontSize = LerPx(Bruto("font-size"), pai.FontSize),
                 TextAnchor = Bruto("text-anchor") ?? pai.TextAnchor,
                 FontWeight = Bruto("font-weight") ?? pai.FontWeight,
                 DashArray = Bruto("stroke-dasharray") ?? pai.DashArray,
@@ -499,7 +499,7 @@ namespace QuaraRo.Render
         /// Removes every px and parses the rest: "2px" gives 2, while null or text such as "2em"
         /// returns padrao.
         /// </summary>
-        internal static double IaPx(string? s, double padrao)
+        internal static double LerPx(string? s, double padrao)
             => s is not null && double.TryParse(s.Replace("px", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : padrao;
 
         /// <summary>
