@@ -423,7 +423,7 @@ public sealed class RowerEngine {
     Candidato? BuscarEmItens(string pergunta, List<ItemCompilado>? lista = null, bool aproximar = true) {
         // True only for the top-level search, which is the only case where the 23 models'
         // first-item prefix rule applies.
-        var consultaPaginas = lista is null;
+        var buscaNoTopo = lista is null;
         lista ??= _compilados;
         var perguntaNorm = NormalizarTexto(PrepararNumeros(pergunta));
         foreach (var item in lista) {
@@ -466,7 +466,7 @@ public sealed class RowerEngine {
                 // items, and in the 23 models the first top-level item, need the key at the start
                 // followed by a space or the end, so key "oi" matches "oi tudo" but not "entao
                 // oi".
-                var casa = !item.Ancorado && (!(_modelo23 && consultaPaginas) || item != _compilados[0])
+                var casa = !item.Ancorado && (!(_modelo23 && buscaNoTopo) || item != _compilados[0])
                     ? PalavraInteiraNoTexto(perguntaNorm, chave.Norm)
                     : perguntaNorm.StartsWith(chave.Norm, StringComparison.Ordinal) &&
                       (perguntaNorm.Length == chave.Norm.Length || perguntaNorm[chave.Norm.Length] == ' ');
