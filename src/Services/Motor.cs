@@ -135,14 +135,14 @@ public static class JanelaContexto
             if (i >= ini) turnos[i].Tokens = Tokens(turnos[i].Texto);
         }
 
-        int tokensCompactados = 0;
+        int total = 0;
         // The total counts every turn from ini on, including those later marked Fora, so it can
         // exceed max.
-        for (int i = ini; i < turnos.Count; i++) tokensCompactados += turnos[i].Tokens;
+        for (int i = ini; i < turnos.Count; i++) total += turnos[i].Tokens;
 
         // A max of zero or less means no limit: nothing is marked Fora, and Max 0 makes Pct 0 and
         // Cheia false.
-        if (max <= 0) return new Estado(turnos, marcas, tokensCompactados, 0);
+        if (max <= 0) return new Estado(turnos, marcas, total, 0);
 
         // The index check covers an empty list, and the role check covers ini = 0 when no summary
         // exists.
@@ -169,7 +169,7 @@ public static class JanelaContexto
             marcas[i] = Marca.Fora; // ficou para trás o bastante pra indicar falta de contexto
         }
 
-        return new Estado(turnos, marcas, tokensCompactados, max);
+        return new Estado(turnos, marcas, total, max);
     }
 
     /// Mostra só o que o banco realmente ainda sabe dos pedidos do usuário.
