@@ -110,7 +110,7 @@ internal static class RealceDeCodigo
         // An empty array, as for json or html, turns line comments off entirely.
         var comentarios = ComentariosDeLinha(l);
         // Bloco /* ... */ só vale pras linguagens que não estão nesta lista.
-        var escapar = !(l is "python" or "py" or "rb" or "sh" or "ruby" or "bash" or "yaml" or "json" or "text" or "html"
+        var comBlocoDeComentario = !(l is "python" or "py" or "rb" or "sh" or "ruby" or "bash" or "yaml" or "json" or "text" or "html"
             or "shell" or "yml" or "ps1" or "xml" or "powershell" or "plaintext");
         var htmlMode = l == "html" || l == "xml" || l == "svg";
 
@@ -157,14 +157,14 @@ internal static class RealceDeCodigo
             {
                 // The tag ends at the first > after it; with no > at all this branch is skipped,
                 // and the < falls through the rules below to end up as plain text.
-                var abre = src.IndexOf('>', i);
-                if (abre > 0)
+                var fecha = src.IndexOf('>', i);
+                if (fecha > 0)
                 {
                     Normal();
                     // Marca appends the tag's pieces straight to lista, after the pending plain
                     // text was flushed.
-                    Marca(src[i..(abre + 1)], lista);
-                    i = abre + 1;
+                    Marca(src[i..(fecha + 1)], lista);
+                    i = fecha + 1;
                     continue;
                 }
             }
@@ -173,7 +173,7 @@ internal static class RealceDeCodigo
             if (htmlMode) { baseTexto.Append(c); i++; continue; }
 
             // Bloco /* ... */.
-            if (escapar && c == '/' && i + 1 < src.Length && src[i + 1] == '*')
+            if (comBlocoDeComentario && c == '/' && i + 1 < src.Length && src[i + 1] == '*')
             {
                 var fim = src.IndexOf("*/", i + 2, StringComparison.Ordinal);
                 fim = fim < 0 ? src.Length : fim + 2;
