@@ -49,7 +49,7 @@ public class Mensagem : ObservableObject
         get
         {
             // Text "a\nb\n\nc" gives three entries, so the marker reads "resumo de 3 perguntas".
-            if (Tipo != "compactada") return "";
+            if (Tipo != Services.JanelaContexto.TipoCompactada) return "";
             var perguntas = _texto.Split('\n', StringSplitOptions.RemoveEmptyEntries);
             int tokens = Services.JanelaContexto.Tokens("Resumo da conversa: " + string.Join(" | ", perguntas));
             return $"— Conversa compactada · resumo de {perguntas.Length} " +

@@ -177,7 +177,7 @@ public sealed class ChatViewModel : ObservableObject
         else _ = _motor.PreCarregarAsync(_modeloAtual.Id);
     }
 
-    // ------- auth + memória
+    // ------- uso do plano + memória
     public MeltevelTokens Tokens { get; }
     public MemoriaMeltevel Memoria { get; }
 
@@ -927,19 +927,19 @@ public sealed class ChatViewModel : ObservableObject
         // forced a fallback or the user switched during the reply.
         var janela = _modeloAtual.JanelaTokens;
         if (janela <= 0) return;                                        // todo o contexto
-        if (conversa.Mensagens.Any(m => m.Tipo == "aviso")) return;     // já está perguntando
+        if (conversa.Mensagens.Any(m => m.Tipo == JanelaContexto.TipoAviso)) return;     // já está perguntando
         var estado = JanelaContexto.Calcular(JanelaContexto.Turnos(conversa.Mensagens), janela);
         if (!estado.Cheia) return;
         var msgsUsuario = conversa.Mensagens.Count(m => m.Tipo == "");
         // After a refusal, the question is asked again only once six more empty-Tipo messages
         // exist. For example, refused at 10: asked again at 16, not at 15.
-        if (conversa.RecusouEm >= 0 && msgsUsuario - conversa.RecusouEm < 6) return;   // acabou de recusar — respeita
+        if (conversa.RecusouEm >= 0 && msgsUsuario - conversa.RecusouEm < JanelaContexto.TurnosParaPerguntarDeNovo) return;   // acabou de recusar — respeita
 
         // The question is a message of Tipo "aviso"; its presence keeps the check above from
         // asking twice.
         conversa.Mensagens.Add(new Mensagem(false, $"O {_modeloAtual.Nome} lembra até {Num(janela)} tokens da conversa e já usou {Num(estado.Total)}. Quer que eu compacte? Guardo só um resumo das perguntas anteriores e libero espaço.")
         {
-            Tipo = "aviso"
+            Tipo = JanelaContexto.TipoAviso
         });
         Rolar?.Invoke();
     }
@@ -954,8 +954,8 @@ public sealed class ChatViewModel : ObservableObject
         if (perguntas.Count == 0) return;
         // The pending question is removed and the summary is appended as a "compactada" message,
         // with one earlier question per line.
-        foreach (var m in conversa.Mensagens.Where(m => m.Tipo == "aviso").ToList()) conversa.Mensagens.Remove(m);
-        conversa.Mensagens.Add(new Mensagem(false, string.Join("\n", perguntas)) { Tipo = "compactada" });
+        foreach (var m in conversa.Mensagens.Where(m => m.Tipo == JanelaContexto.TipoAviso).ToList()) conversa.Mensagens.Remove(m);
+        conversa.Mensagens.Add(new Mensagem(false, string.Join("\n", perguntas)) { Tipo = JanelaContexto.TipoCompactada });
         Salvar();
         Rolar?.Invoke();
         AtualizarContexto();
@@ -966,7 +966,7 @@ public sealed class ChatViewModel : ObservableObject
     {
         var conversa = _atual;
         if (conversa is null) return;
-        foreach (var m in conversa.Mensagens.Where(m => m.Tipo == "aviso").ToList()) conversa.Mensagens.Remove(m);
+        foreach (var m in conversa.Mensagens.Where(m => m.Tipo == JanelaContexto.TipoAviso).ToList()) conversa.Mensagens.Remove(m);
         // Records the empty-Tipo message count at refusal, which VerificarJanela uses to wait
         // before asking again.
         conversa.RecusouEm = conversa.Mensagens.Count(m => m.Tipo == "");
