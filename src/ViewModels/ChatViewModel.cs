@@ -1033,13 +1033,13 @@ public sealed class ChatViewModel : ObservableObject
         _falandoAgora = m;
         // The end callback clears _falandoAgora only if it still points to this message, so an old
         // callback cannot clear a newer one.
-        var terminou = _voz.Falar(texto, () =>
+        var vaiFalar = _voz.Falar(texto, () =>
         {
             m.Falando = false;
             if (ReferenceEquals(_falandoAgora, m)) _falandoAgora = null;
         });
         // When Falar returns false, the speaking flags are cleared immediately.
-        if (!terminou) { m.Falando = false; _falandoAgora = null; }
+        if (!vaiFalar) { m.Falando = false; _falandoAgora = null; }
     }
 
     private void PararVoz()
