@@ -101,7 +101,7 @@ public static class RowerExtras
     // ------------------------------------------------------------------
     private static string GraficoLinha(List<double> valores, bool pct)
     {
-        double w = 340, base_ = 200, base2 = 28, direita = 312;
+        double w = 340, altura = 200, esquerda = 28, direita = 312;
         // The range always includes 0, so when all values are positive the axis at y = 172 is the
         // zero line.
         double max = Math.Max(valores.Max(), 0);
@@ -110,10 +110,10 @@ public static class RowerExtras
         // divides by zero.
         double faixa = max - min == 0 ? 1 : max - min;
         // Points are spread evenly from x = 28 to x = 312; [10, 20] gives (28, 100) and (312, 28).
-        double passo = valores.Count > 1 ? (direita - base2) / (valores.Count - 1) : 0;
+        double passo = valores.Count > 1 ? (direita - esquerda) / (valores.Count - 1) : 0;
         const double areaY = 144;
 
-        var pontos = valores.Select((v, i) => (x: base2 + i * passo, y: base_ - 28 - (v - min) / faixa * areaY)).ToList();
+        var pontos = valores.Select((v, i) => (x: esquerda + i * passo, y: altura - 28 - (v - min) / faixa * areaY)).ToList();
 
         var marcadores = new System.Text.StringBuilder();
         for (int i = 0; i < pontos.Count; i++)
@@ -125,8 +125,8 @@ public static class RowerExtras
   ");
         }
         var linha = string.Join(" ", pontos.Select(p => Fixo(p.x, 1) + "," + Fixo(p.y, 1)));
-        return $@"<svg viewBox=""0 0 {Num(w)} {Num(200)}"" width=""100%"" height=""200"" style=""max-width:{Num(w)}px;display:block;margin:10px auto"" xmlns=""http://www.w3.org/2000/svg"">
-    <line x1=""{Num(base2)}"" y1=""{Num(base_ - 28)}"" x2=""{Num(direita)}"" y2=""{Num(base_ - 28)}"" stroke=""currentColor"" stroke-opacity="".25""></line>
+        return $@"<svg viewBox=""0 0 {Num(w)} {Num(altura)}"" width=""100%"" height=""{Num(altura)}"" style=""max-width:{Num(w)}px;display:block;margin:10px auto"" xmlns=""http://www.w3.org/2000/svg"">
+    <line x1=""{Num(esquerda)}"" y1=""{Num(altura - 28)}"" x2=""{Num(direita)}"" y2=""{Num(altura - 28)}"" stroke=""currentColor"" stroke-opacity="".25""></line>
     <polyline points=""{linha}"" fill=""none"" stroke=""#00c3ff"" stroke-width=""2.5""></polyline>
     {marcadores}
   </svg>";
@@ -230,7 +230,7 @@ public static class RowerExtras
     }
 
     // ------------------------------------------------------------------
-    // TentarPensarCalculo – port completo
+    // TentarPensarCalculo – pedidos do tipo "soma 1 2 3"
     // ------------------------------------------------------------------
     public static string? TentarPensarCalculo(string texto)
     {
