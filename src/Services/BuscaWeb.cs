@@ -83,8 +83,8 @@ public static class BuscaWeb
     /// </summary>
     private static string Norm(string s)
     {
-        var baseStr = s.ToLowerInvariant().Normalize(NormalizationForm.FormD);
-        var semAcento = Diacriticos.Replace(baseStr, "");
+        var decomposto = s.ToLowerInvariant().Normalize(NormalizationForm.FormD);
+        var semAcento = Diacriticos.Replace(decomposto, "");
         var limpo = NaoAlfanumerico.Replace(semAcento, " ");
         return Espacos.Replace(limpo, " ").Trim();
     }
@@ -109,8 +109,8 @@ public static class BuscaWeb
         // "gravidade" in the first pass.
         for (int i = 0; i < 3; i++)
         {
-            var baseStr = Inicio.Replace(t, "");
-            var novo = Artigo.Replace(baseStr, "").Trim();
+            var semInicio = Inicio.Replace(t, "");
+            var novo = Artigo.Replace(semInicio, "").Trim();
             if (novo == t) break;
             t = novo;
         }
@@ -222,10 +222,10 @@ public static class BuscaWeb
             // não é definição, é índice; a Meltevel não trata sentido nenhum como certo.
             if (Desambiguacao.IsMatch(texto.Length > 300 ? texto[..300] : texto)) continue;
             var titulo = p.TryGetProperty("title", out var t) ? t.GetString() ?? "" : "";
-            var baseTitulo = Norm(titulo);
+            var tituloNorm = Norm(titulo);
             // The title must contain at least one subject token, which rejects search hits that
             // only mention the subject in their body.
-            if (tk.Count == 0 || !tk.Any(w => ContemPalavra(baseTitulo, w))) continue;
+            if (tk.Count == 0 || !tk.Any(w => ContemPalavra(tituloNorm, w))) continue;
             var url = p.TryGetProperty("fullurl", out var u) ? u.GetString() : null;
             // When the API gives no fullurl, the link is built from the escaped title.
             return new Achado(titulo, url ?? Endereco(lang) + "/wiki/" + Uri.EscapeDataString(titulo), texto, lang);
@@ -245,11 +245,11 @@ public static class BuscaWeb
         foreach (var sug in corpo.RootElement[1].EnumerateArray())
         {
             var nome = sug.GetString() ?? "";
-            var baseSug = Norm(nome);
+            var sugestaoNorm = Norm(nome);
             // The edit distance must be at most a quarter of the longer normalized string, and
             // never less than 1. For "einstien" against "einstein" the distance is 2 and the limit
             // is max(1, (int)(8 × 0.25)) = 2, so it is accepted.
-            if (baseSug.Length > 0 && pedido.Length > 0 && Distancia(pedido, baseSug) <= Math.Max(1, (int)(Math.Max(pedido.Length, baseSug.Length) * 0.25)))
+            if (sugestaoNorm.Length > 0 && pedido.Length > 0 && Distancia(pedido, sugestaoNorm) <= Math.Max(1, (int)(Math.Max(pedido.Length, sugestaoNorm.Length) * 0.25)))
                 return nome;
         }
         return null;
@@ -308,9 +308,9 @@ public static class BuscaWeb
     private static string Sanitizar(string html)
     {
         var sb = new System.Text.StringBuilder();
-        // envolveTag is the name of the tag being skipped and prof its nesting depth; text and
-        // tags are ignored while envolveTag is set.
-        string envolveTag = null; int prof = 0;
+        // tagDescartada is the name of the tag being skipped and prof its nesting depth; text and
+        // tags are ignored while tagDescartada is set.
+        string tagDescartada = null; int prof = 0;
         foreach (Match m in TokensHtml.Matches(html))
         {
             var val = m.Value;
@@ -319,18 +319,18 @@ public static class BuscaWeb
             if (!m.Groups[2].Success)
             {
                 // Text is copied through as it is, except a lone "<", which is escaped.
-                if (envolveTag == null) sb.Append(val == "<" ? "&lt;" : val);
+                if (tagDescartada == null) sb.Append(val == "<" ? "&lt;" : val);
                 continue;
             }
             bool fechada = m.Groups[1].Value == "/";
             var tag = m.Groups[2].Value.ToLowerInvariant();
             var attrs = m.Groups[3].Value;
-            if (envolveTag != null)                         // por dentro de algo descartado: só acompanha a profundidade
+            if (tagDescartada != null)                      // por dentro de algo descartado: só acompanha a profundidade
             {
                 // Only tags with the same name change the depth. For a skipped `<div
                 // class="infobox"><div>…</div></div>` depth goes 1, 2, 1, 0, and output resumes
                 // after the outer close.
-                if (tag == envolveTag && !Vazios.Contains(tag)) { if (fechada) { if (--prof == 0) envolveTag = null; } else prof++; }
+                if (tag == tagDescartada && !Vazios.Contains(tag)) { if (fechada) { if (--prof == 0) tagDescartada = null; } else prof++; }
                 continue;
             }
             // Only opening, non-void tags can start a skip, so a stray closing tag never hides the
@@ -343,7 +343,7 @@ public static class BuscaWeb
                     || (tag == "sup" && attrs.Contains("reference"))
                     || (tag == "ol" && attrs.Contains("references", StringComparison.OrdinalIgnoreCase))
                     || ((tag is "p" or "ul" or "ol" or "li") && attrs.Contains("mw-empty-elt")));
-            if (descartaTag) { envolveTag = tag; prof = 1; continue; }
+            if (descartaTag) { tagDescartada = tag; prof = 1; continue; }
             // Tags outside TagFinal are dropped but their text is kept. A closing "br" emits
             // nothing.
             if (TagFinal.TryGetValue(tag, out var final)) sb.Append(final == "br" ? (fechada ? "" : "<br>") : (fechada ? "</" + final + ">" : "<" + final + ">"));
@@ -447,19 +447,19 @@ public static class BuscaWeb
         // A notice appears only after a spelling correction, naming the typed term and the title
         // actually shown.
         string aviso = a.Corrigido != null ? $"<p><i>Não achei “{Esc(a.Corrigido)}”; este é o resultado de “{Esc(a.Titulo)}”.</i></p>" : "";
-        string prefAviso = a.Lang == "pt" ? "" : " <i>(artigo em inglês: não achei em português)</i>";
+        string avisoIdioma = a.Lang == "pt" ? "" : " <i>(artigo em inglês: não achei em português)</i>";
         string cabecalho = "<p style=\"font-size:13px;opacity:.7;margin:0 0 8px\">Pesquisou na web</p>";
         // The output is the header, the optional notice, the bold title with a language note, the
         // body (HTML intro if any, otherwise plain text) and the source link with the license.
         return string.Concat(cabecalho, aviso,
-            $"<p><strong>{Esc(a.Titulo)}</strong>{prefAviso}</p>{(a.HtmlIntro.Length > 0 ? a.HtmlIntro : corpo)}",
+            $"<p><strong>{Esc(a.Titulo)}</strong>{avisoIdioma}</p>{(a.HtmlIntro.Length > 0 ? a.HtmlIntro : corpo)}",
             $"<p style=\"font-size:12.5px;opacity:.75\">Fonte: <a href=\"{Esc(a.Url)}\">Wikipédia — {Esc(a.Titulo)}</a> (CC BY-SA)</p>");
     }
 
     /// Responde com a fonte ou null (sem internet, página não encontrada).
     public static async Task<string> BuscarAsync(string pergunta, CancellationToken ct = default)
     {
-        // Último recheio: nunca derruba o app. Internet fora do ar (DNS, rota, queda) tem de virar
+        // Último recurso: nunca derruba o app. Internet fora do ar (DNS, rota, queda) tem de virar
         // "sem internet" na conversa, não uma janela de "deu erro grave".
         try
         {
