@@ -79,14 +79,12 @@ public static class AnaliseDePython
         // is still rewritten and backed up.
         if (pendencia is null) Estilo(linhas, corrigidos, avisos);
 
-        const string lupa = """<svg viewBox="0 0 24 24"><path d="M6 3h8l5 5v13H6z M14 3v5h5 M9 13h6M9 17h6" fill="none" stroke="currentColor" stroke-width="2" stroke-linecap="round" stroke-linejoin="round"/></svg>""";
-
         if (corrigidos.Count == 0 && pendencia is null)
         {
             string corpo = avisos.Count == 0
                 ? "<p>Não achei bugs neste arquivo. 🎉</p>"
                 : $"<p>Não achei erros que quebrem o código, só pontos de atenção:</p>{Lista(avisos)}<p>Não mexi no arquivo.</p>";
-            return $"<p>Deixa eu ler:</p>{AcoesWindows.Passo(0, lupa, "Lendo e verificando alguns bugs...", "Verificação concluída", corpo)}";
+            return $"<p>Deixa eu ler:</p>{AcoesWindows.Passo(0, AcoesWindows.Arquivo, "Lendo e verificando alguns bugs...", "Verificação concluída", corpo)}";
         }
 
         if (pendencia is not null)
@@ -95,7 +93,7 @@ public static class AnaliseDePython
             string corpo = $"<p>Achei um bug que não consegui corrigir sozinho: <code>{H(pendencia)}</code>." +
                            (corrigidos.Count > 0 ? $"</p><p>Cheguei a ajeitar:</p>{Lista(corrigidos)}" : "</p>") +
                            "<p>Não mexi no arquivo original.</p>";
-            return $"<p>Deixa eu ler:</p>{AcoesWindows.Passo(0, lupa, "Lendo e verificando alguns bugs...", "Verificação concluída", corpo)}";
+            return $"<p>Deixa eu ler:</p>{AcoesWindows.Passo(0, AcoesWindows.Arquivo, "Lendo e verificando alguns bugs...", "Verificação concluída", corpo)}";
         }
 
         // If script.py.bak already exists, the current time in yyyyMMdd-HHmmss form is inserted,
@@ -123,10 +121,8 @@ public static class AnaliseDePython
         }
 
         return "<p>Deixa eu ler:</p>" +
-               AcoesWindows.Passo(0, lupa, "Lendo e verificando alguns bugs...", "Verificação concluída", corpo2) +
-               AcoesWindows.Passo(2.8,
-                   """<svg viewBox="0 0 24 24"><path d="M4 20l1-4L16 5a2.1 2.1 0 0 1 3 3L8 19z M14 7l3 3" fill="none" stroke="currentColor" stroke-width="2" stroke-linecap="round" stroke-linejoin="round"/></svg>""",
-                   "Corrigindo...", "Corrigido", resultado) +
+               AcoesWindows.Passo(0, AcoesWindows.Arquivo, "Lendo e verificando alguns bugs...", "Verificação concluída", corpo2) +
+               AcoesWindows.Passo(2.8, AcoesWindows.Lapis, "Corrigindo...", "Corrigido", resultado) +
                $"<div class=\"mem-resposta\" style=\"--d:5.4s\"><h3>Resumo</h3>" +
                $"<ul><li><strong>{corrigidos.Count}</strong> {(corrigidos.Count == 1 ? "bug corrigido" : "bugs corrigidos")} em <strong>{H(nome)}</strong></li>" +
                $"<li>Backup do original: <code>{H(Path.GetFileName(backup))}</code> (na mesma pasta)</li>" +
@@ -162,8 +158,8 @@ public static class AnaliseDePython
             return $"Linha {numero}: <code>print</code> sem parênteses (estilo Python 2): virou <code>print(...)</code>.";
         }
 
-        var at = Bloco.Match(linha);
-        if (at.Success)
+        var bloco = Bloco.Match(linha);
+        if (bloco.Success)
         {
             // Text from the first ' #' onward is kept after the inserted colon: 'if x > 1 # check'
             // becomes 'if x > 1: # check'.
@@ -174,7 +170,7 @@ public static class AnaliseDePython
             if (!tira.EndsWith(':') && !tira.EndsWith(',') && !tira.EndsWith('(') && !tira.EndsWith('\\'))
             {
                 linhas[i] = tira + ":" + linha[semComentario.Length..] + fimLinha;
-                return $"Linha {numero}: faltava o <code>:</code> no fim do <code>{H(at.Groups[2].Value.Trim())}</code>.";
+                return $"Linha {numero}: faltava o <code>:</code> no fim do <code>{H(bloco.Groups[2].Value.Trim())}</code>.";
             }
         }
 
