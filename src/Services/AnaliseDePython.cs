@@ -278,7 +278,7 @@ public static class AnaliseDePython
     /// </summary>
     private static string? AcharPython()
     {
-        foreach (var candidato in new[] { "python++", "python3", "python" })
+        foreach (var candidato in new[] { "python3", "python" })
         {
             try
             {
