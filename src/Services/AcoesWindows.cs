@@ -122,14 +122,14 @@ public static class AcoesWindows
         }
 
         var ram = "não consegui ler";
-        var dica1 = "";
+        var dicaMemoria = "";
         var linhaMem = (mem ?? "").Split('|');
         if (linhaMem.Length == 4 && double.TryParse(linhaMem[0], NumberStyles.Float,
                 CultureInfo.InvariantCulture, out var memBytes))
         {
             // Bytes become whole GB by dividing by 1024^3 and rounding: 17179869184 bytes gives
             // 16.
-            var gb = Math.Round(memBytes / 1073741824.0);
+            var gb = GB(memBytes);
             var tipo = linhaMem[1] switch
             {
                 "20" => "DDR", "21" => "DDR2", "24" => "DDR3", "26" => "DDR4",
@@ -140,13 +140,13 @@ public static class AcoesWindows
             // back to one.
             ram = $"<strong>{gb}GB {tipo}{mts}</strong>".Replace("GB  ", "GB ");
             // Rounded GB of 16 and up counts as roomy, 8 to 15 as enough, and below 8 as tight.
-            dica1 = gb >= 16 ? "memória folgada para o dia a dia"
-                  : gb >= 8  ? "memória suficiente para o uso comum"
-                  :            "memória justa: feche programas pesados";
+            dicaMemoria = gb >= 16 ? "memória folgada para o dia a dia"
+                        : gb >= 8  ? "memória suficiente para o uso comum"
+                        :            "memória justa: feche programas pesados";
         }
 
         var disco = "não consegui ler";
-        var dica2 = "";
+        var dicaDisco = "";
         var linhaDisco = (discoRaw ?? "").Split('|');
         if (linhaDisco.Length == 2
             && double.TryParse(linhaDisco[0], out var tam)
@@ -155,7 +155,7 @@ public static class AcoesWindows
             // Example: 500000000000 bytes total and 50000000000 free give 419GB used of 466GB with
             // 47GB left. Since 0.10 is under 0.15, the low-space hint is chosen.
             disco = $"<strong>{GB(tam - livre)}GB usados de {GB(tam)}GB</strong>. Resta <strong>{GB(livre)}GB</strong>";
-            dica2 = livre / tam < 0.15 ? "pouco espaço livre no disco (menos de 15%)" : "espaço livre no disco em dia";
+            dicaDisco = livre / tam < 0.15 ? "pouco espaço livre no disco (menos de 15%)" : "espaço livre no disco em dia";
         }
 
         var sistema = (so ?? "Windows").Replace("Microsoft ", "").Trim();
@@ -169,7 +169,7 @@ public static class AcoesWindows
         resp.Append($"<li><strong>Vídeo:</strong> {H(video ?? "?")}</li></ul>");
         // Hints from sections that failed to parse stay empty and are dropped; if none remain, the
         // summary sentence is left out.
-        var dicas = new[] { dica1, dica2 }.Where(s => s.Length > 0).ToList();
+        var dicas = new[] { dicaMemoria, dicaDisco }.Where(s => s.Length > 0).ToList();
         if (dicas.Count > 0) resp.Append("<p>Em resumo: " + string.Join("; ", dicas) + ".</p>");
         resp.Append("<p>Se quiser, me diga o que você usa (por exemplo <strong>\"Eu tenho um CPU ...\"</strong>) que eu guardo na Meltevel Memory.</p>");
 
