@@ -158,11 +158,11 @@ public sealed class MotorRower : IMotorMeltevel
     /// "o modelo ta lento" não tem pergunta, então não cai aqui.</summary>
     private static readonly Regex FalaDoModelo = new(@"\b(modelo|rower|versao)\b", RegexOptions.Compiled);
     /// <summary>
-    /// Pergunta2 covers phrasing with no question word, where the topic comes before the addressee,
-    /// as in "versao que vc usa".
+    /// TemaAntesDeVoce covers phrasing with no question word, where the topic comes before the
+    /// addressee, as in "versao que vc usa".
     /// </summary>
-    private static readonly Regex Pergunta1 = new(@"\b(qual|que|quais|me diz|diga|fala|me fala|me diga)\b", RegexOptions.Compiled);
-    private static readonly Regex Pergunta2 = new(@"\b(modelo|rower|versao)\b.*\b(voce|vc|tu)\b", RegexOptions.Compiled);
+    private static readonly Regex PalavraDePergunta = new(@"\b(qual|que|quais|me diz|diga|fala|me fala|me diga)\b", RegexOptions.Compiled);
+    private static readonly Regex TemaAntesDeVoce = new(@"\b(modelo|rower|versao)\b.*\b(voce|vc|tu)\b", RegexOptions.Compiled);
     /// <summary>
     /// Requires the phrase to be aimed at the assistant or at what is in use, which rules out
     /// remarks about some other model.
@@ -182,15 +182,15 @@ public sealed class MotorRower : IMotorMeltevel
         // FormD splits accented letters into base letter plus combining mark, and \p{Mn} removes
         // the marks: "Qual versão você usa?" becomes "qual versao voce usa?".
         string n = Diacriticos.Replace(pergunta.ToLowerInvariant().Normalize(System.Text.NormalizationForm.FormD), "");
-        // Continuing the example: "qual versao voce usa". Fala matches "versao", Pergunta1 matches
-        // "qual", ParaEla matches "voce" and "usa", so the answer is true.
+        // Continuing the example: "qual versao voce usa". Fala matches "versao", PalavraDePergunta
+        // matches "qual", ParaEla matches "voce" and "usa", so the answer is true.
         n = Espacos.Replace(NaoAlfanumerico.Replace(n, " "), " ").Trim();
         // The 90-character cap is counted after cleanup; empty input is rejected so the patterns
         // never run on it.
         if (n.Length == 0 || n.Length > 90) return false;   // frase longa = outro assunto
         bool fala = FalaDoModelo.IsMatch(n);
-        bool pergunta1 = Pergunta1.IsMatch(n) || Pergunta2.IsMatch(n);
+        bool ehPergunta = PalavraDePergunta.IsMatch(n) || TemaAntesDeVoce.IsMatch(n);
         bool paraEla = ParaEla.IsMatch(n);
-        return fala && pergunta1 && paraEla && !ModeloDe.IsMatch(n);
+        return fala && ehPergunta && paraEla && !ModeloDe.IsMatch(n);
     }
 }
