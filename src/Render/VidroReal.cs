@@ -168,8 +168,8 @@ public sealed class VidroReal : Grid
 
         // Capped at half the shorter side: a 200x40 panel with Raio 30 gets radius 20.
         double raio = Math.Min(Raio, Math.Min(largura, altura) / 2);
-        var area2 = new Rect(0, 0, largura, altura);
-        if (_recorte.Rect != area2) _recorte.Rect = area2;
+        var areaVidro = new Rect(0, 0, largura, altura);
+        if (_recorte.Rect != areaVidro) _recorte.Rect = areaVidro;
         if (_recorte.RadiusX != raio) { _recorte.RadiusX = raio; _recorte.RadiusY = raio; }
 
         // A lente é proporcional ao vidro e diminui com ele.
