@@ -16,7 +16,7 @@ public static class HtmlTexto
     public static string Extrair(string html, bool incluirCodigo = true)
     {
         if (string.IsNullOrEmpty(html)) return "";
-        // A maioria das mensagens não tem tag nem entidade: o HTMLAgilityPack seria gasto à toa.
+        // A maioria das mensagens não tem tag nem entidade: o HtmlAgilityPack seria gasto à toa.
         if (html.IndexOf('<') < 0 && html.IndexOf('&') < 0) return html.Trim();
         var doc = new HtmlDocument();
         doc.LoadHtml(html);
