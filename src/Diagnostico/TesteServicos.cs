@@ -191,7 +191,7 @@ public static class TesteServicos
         // A third instance on the same folder, checked against the saved count and against the
         // usage text of tokens2.
         var tokens3 = new MeltevelTokens(new Configuracao(pasta), () => agora);
-        Conferir("trocar de plano zera o uso (a unidade muda)", tokens3 is not null && tokens3.Gastos == 1200 && tokens2.TextoUso == "Uso: 1%");
+        Conferir("trocar de plano zera o uso (a unidade muda)", tokens3.Gastos == 1200 && tokens2.TextoUso == "Uso: 1%");
         // Weight labels at sample points: 0, 100, 250, 450 and 650.
         Conferir("pesos dos modelos", MeltevelTokens.PesoDoModelo(0) == "Grátis" && MeltevelTokens.PesoDoModelo(100) == "Leve"
             && MeltevelTokens.PesoDoModelo(250) == "Médio" && MeltevelTokens.PesoDoModelo(450) == "Pesado"
