@@ -91,7 +91,7 @@ public static class RowerExtras
       <text x=""{Fixo(x0 + largura + 6, 1)}"" y=""{Fixo(y + alturaBarra / 2 + 4, 1)}"" font-size=""11"" text-anchor=""start"" fill=""currentColor"">{lbl}</text>");
         }
         return $@"<svg viewBox=""0 0 {Num(w)} {Num(h)}"" width=""100%"" height=""{Num(h)}"" style=""max-width:{Num(w)}px;display:block;margin:10px auto"" xmlns=""http://www.w3.org/2000/svg"">
-    <line x1=""{Num(x0)}"" y1=""{Num(12)}"" x2=""{Num(x0)}"" y2=""{Num(h - 12)}"" stroke=""currentColor"" stroke-opacity="".25""></line>
+    <line x1=""{Num(x0)}"" y1=""12"" x2=""{Num(x0)}"" y2=""{Num(h - 12)}"" stroke=""currentColor"" stroke-opacity="".25""></line>
     {linhas}
   </svg>";
     }
@@ -170,7 +170,7 @@ public static class RowerExtras
             legenda.Append($@"<span style=""display:inline-flex;align-items:center;gap:4px;margin:2px 8px 2px 0""><i style=""width:10px;height:10px;border-radius:3px;background:{cor};display:inline-block""></i>{lbl}</span>");
             ang = fim;
         }
-        return $@"<svg viewBox=""0 0 {200} {200}"" width=""180"" height=""180"" style=""display:block;margin:10px auto"" xmlns=""http://www.w3.org/2000/svg"">{paths}</svg>
+        return $@"<svg viewBox=""0 0 200 200"" width=""180"" height=""180"" style=""display:block;margin:10px auto"" xmlns=""http://www.w3.org/2000/svg"">{paths}</svg>
     <div style=""text-align:center;font-size:12.5px"">{legenda}</div>";
     }
 
