@@ -34,9 +34,9 @@ internal static class CaixaDeCodigo
 
         // The star column takes the pill and the auto column keeps the button against the right
         // edge.
-        var casca = new Grid { Margin = new Thickness(14, 11, 12, 0) };
-        casca.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        casca.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var cabecalho = new Grid { Margin = new Thickness(14, 11, 12, 0) };
+        cabecalho.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        cabecalho.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         // A linguagem de verdade do código, em pílula – igual ao Gemini mostra
         // "python", "dart" etc no canto superior esquerdo da caixa.
@@ -57,7 +57,7 @@ internal static class CaixaDeCodigo
                 Foreground = Css.Pincel(Color.FromRgb(0xCC, 0xCC, 0xD6))
             }
         };
-        casca.Children.Add(rotulo);
+        cabecalho.Children.Add(rotulo);
 
         // Botão Copiar, no canto direito do cabeçalho – igual ao Gemini.
         var rotuloCopiar = new TextBlock
@@ -78,7 +78,7 @@ internal static class CaixaDeCodigo
             Margin = new Thickness(8, 0, 0, 0)
         };
         Grid.SetColumn(botaoCopiar, 1);
-        casca.Children.Add(botaoCopiar);
+        cabecalho.Children.Add(botaoCopiar);
 
         botaoCopiar.Click += (_, _) =>
         {
@@ -150,7 +150,7 @@ internal static class CaixaDeCodigo
         var grade = new Grid();
         grade.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grade.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        grade.Children.Add(casca);
+        grade.Children.Add(cabecalho);
         Grid.SetRow(rolagem, 1);
         grade.Children.Add(rolagem);
 

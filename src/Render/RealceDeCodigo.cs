@@ -115,7 +115,7 @@ internal static class RealceDeCodigo
         var htmlMode = l == "html" || l == "xml" || l == "svg";
 
         // Texto `Normal` acumulado até o próximo pedaço colorido, pra sair num único pedaço.
-        var baseTexto = new StringBuilder();
+        var textoNormal = new StringBuilder();
         // Every coloured piece goes through here and empty text is dropped, so the list never
         // holds a zero-length piece.
         void Soltar(Tipo k, string texto)
@@ -127,9 +127,9 @@ internal static class RealceDeCodigo
         // its own piece so the pieces stay in source order.
         void Normal()
         {
-            if (baseTexto.Length == 0) return;
-            Soltar(Tipo.Normal, baseTexto.ToString());
-            baseTexto.Clear();
+            if (textoNormal.Length == 0) return;
+            Soltar(Tipo.Normal, textoNormal.ToString());
+            textoNormal.Clear();
         }
 
         // Each branch either consumes a whole construct and continues, or the fallthrough at the
@@ -170,7 +170,7 @@ internal static class RealceDeCodigo
             }
 
             // HTML/XML fica só com marcação: o texto fora das tags e dos comentários sai normal.
-            if (htmlMode) { baseTexto.Append(c); i++; continue; }
+            if (htmlMode) { textoNormal.Append(c); i++; continue; }
 
             // Bloco /* ... */.
             if (comBlocoDeComentario && c == '/' && i + 1 < src.Length && src[i + 1] == '*')
@@ -287,7 +287,7 @@ internal static class RealceDeCodigo
 
                 // Normal words join the accumulator instead of being emitted, so a run like a + b
                 // comes out as one Normal piece.
-                if (tipo == Tipo.Normal) baseTexto.Append(palavra);
+                if (tipo == Tipo.Normal) textoNormal.Append(palavra);
                 else
                 {
                     Normal();
@@ -297,8 +297,8 @@ internal static class RealceDeCodigo
                 continue;
             }
 
-            // Qualquer outro caractere (espaço, pontuação) vai pro acumulador base.
-            baseTexto.Append(c);
+            // Qualquer outro caractere (espaço, pontuação) vai pro acumulador de texto normal.
+            textoNormal.Append(c);
             i++;
         }
 
