@@ -356,8 +356,8 @@ namespace QuaraRo.Render
             if (a.DashArray is { } da && da != "none" && a.StrokeWidth > 0)
             {
                 // WPF mede o tracejado em multiplos da espessura da caneta
-                var tra = Regex.Matches(da, @"[0-9]*\.?[0-9]+").Select(m => double.Parse(m.Value, CultureInfo.InvariantCulture) / a.StrokeWidth);
-                forma.StrokeDashArray = new DoubleCollection(tra);
+                var tracos = Regex.Matches(da, @"[0-9]*\.?[0-9]+").Select(m => double.Parse(m.Value, CultureInfo.InvariantCulture) / a.StrokeWidth);
+                forma.StrokeDashArray = new DoubleCollection(tracos);
             }
             Transformar(forma, no);
             AplicarOpacidade(forma, no);
@@ -388,7 +388,7 @@ namespace QuaraRo.Render
             valor = valor.Trim();
             if (valor.Length == 0 || valor.Equals("none", StringComparison.OrdinalIgnoreCase)) return null;
             if (valor.Equals("currentColor", StringComparison.OrdinalIgnoreCase))
-                return !(opacidade >= 1) ? Com(ctx.CorAtual, opacidade) : ctx.CorAtual;
+                return !(opacidade >= 1) ? ComOpacidade(ctx.CorAtual, opacidade) : ctx.CorAtual;
             var m = Regex.Match(valor, @"^url\(\s*['""]?#([^'"")\s]+)");
             if (m.Success)
                 return ctx.Gradientes.TryGetValue(m.Groups[1].Value, out var g) ? g : null;
@@ -401,7 +401,7 @@ namespace QuaraRo.Render
         /// Works on a clone so that setting Opacity does not alter the brush passed in, which other
         /// elements also use.
         /// </summary>
-        private static Brush Com(Brush b, double opacidade)
+        private static Brush ComOpacidade(Brush b, double opacidade)
         {
             var c = b.CloneCurrentValue();
             c.Opacity = Math.Clamp(opacidade, 0, 1);
