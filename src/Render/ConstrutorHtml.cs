@@ -294,25 +294,25 @@ public sealed class ConstrutorHtml
         var css = Css.Ler(no);
         // Tag defaults first, so an inline style can still change them.
         var titulo = nome.Length == 2 && nome[0] == 'h' && nome[1] is >= '1' and <= '6' ? nome[1] - '0' : 0;
-        var e2 = Aplicar(css, titulo > 0 ? e with { Negrito = true, Tamanho = e.Tamanho * EscalaTitulos[titulo - 1] } : e);
-        var margem = Margem(css, e2);
+        var estilo = Aplicar(css, titulo > 0 ? e with { Negrito = true, Tamanho = e.Tamanho * EscalaTitulos[titulo - 1] } : e);
+        var margem = Margem(css, estilo);
         var opacidade = Opacidade(css);
 
         if (titulo > 0)
         {
-            Blocos(no, destino, e2, margem ?? new Thickness(0, destino.Children.Count == 0 ? 0 : 14, 0, 6), opacidade);
+            Blocos(no, destino, estilo, margem ?? new Thickness(0, destino.Children.Count == 0 ? 0 : 14, 0, 6), opacidade);
             return;
         }
         switch (nome)
         {
             case "p":
-                Blocos(no, destino, e2, margem ?? Paragrafo(e2), opacidade);
+                Blocos(no, destino, estilo, margem ?? Paragrafo(estilo), opacidade);
                 return;
             case "ul" or "ol":
-                Lista(no, destino, e2, margem, opacidade);
+                Lista(no, destino, estilo, margem, opacidade);
                 return;
             case "table":
-                Folha(destino, Tabela(no, e2), margem);
+                Folha(destino, Tabela(no, estilo), margem);
                 return;
             case "hr":
                 Folha(destino, new Border { Height = 1, Background = _aro }, margem ?? new Thickness(0, 10, 0, 14));
@@ -321,7 +321,7 @@ public sealed class ConstrutorHtml
                 Folha(destino, Codigo(no), margem);
                 return;
             case "svg":
-                Folha(destino, SvgParaWpf.Construir(no, e2.Cor), margem ?? new Thickness(0, 6, 0, 6));
+                Folha(destino, SvgParaWpf.Construir(no, estilo.Cor), margem ?? new Thickness(0, 6, 0, 6));
                 return;
             case "blockquote":
                 var painelCitacao = new StackPanel();
@@ -334,13 +334,13 @@ public sealed class ConstrutorHtml
                     Margin = margem ?? new Thickness(0, 2, 0, 10),
                     Opacity = opacidade * 0.85,
                 });
-                Blocos(no, painelCitacao, e2 with { Compacto = true }, Paragrafo(e2 with { Compacto = true }));
+                Blocos(no, painelCitacao, estilo with { Compacto = true }, Paragrafo(estilo with { Compacto = true }));
                 return;
             case "div":
-                Div(no, destino, e2, css, margem, opacidade);
+                Div(no, destino, estilo, css, margem, opacidade);
                 return;
         }
-        Blocos(no, destino, e2, margem ?? Paragrafo(e2), opacidade);
+        Blocos(no, destino, estilo, margem ?? Paragrafo(estilo), opacidade);
     }
 
     /// <summary>A div: code box, status box, deep-reasoning end mark, timed answer or plain container.</summary>
@@ -382,20 +382,20 @@ public sealed class ConstrutorHtml
         Adicionar(destino, painel);
         var ordenada = no.Name == "ol";
         var numero = ordenada && int.TryParse(no.GetAttributeValue("start", "1"), out var inicio) ? inicio : 1;
-        var ei = e with { Compacto = true, NivelLista = nivel + 1 };
+        var estiloItem = e with { Compacto = true, NivelLista = nivel + 1 };
         foreach (var c in no.ChildNodes)
         {
             // Whitespace between the items is skipped; a stray element is drawn as a block.
             if (c.NodeType != HtmlNodeType.Element) continue;
             if (c.Name != "li")
             {
-                Bloco(c, painel, ei);
+                Bloco(c, painel, estiloItem);
                 continue;
             }
             var item = new StackPanel();
             Adicionar(painel, item);
             _marcador = ordenada ? numero++ + ".  " : Marcas[Math.Min(nivel, Marcas.Length - 1)];
-            Blocos(c, item, Aplicar(Css.Ler(c), ei), new Thickness(0, 0, 0, 3));
+            Blocos(c, item, Aplicar(Css.Ler(c), estiloItem), new Thickness(0, 0, 0, 3));
             // An item with no text of its own does not pass its marker on to the next one.
             _marcador = null;
         }
@@ -680,7 +680,7 @@ public sealed class ConstrutorHtml
                 l.FimEspaco = false;
                 return;
         }
-        var e1 = nome switch
+        var daTag = nome switch
         {
             "strong" or "b" => e with { Negrito = true },
             "em" or "i" => e with { Italico = true },
@@ -701,19 +701,19 @@ public sealed class ConstrutorHtml
                 link.NavigateUri = uri;
         }
         var css = Css.Ler(no);
-        var e2 = Aplicar(css, e1);
+        var estilo = Aplicar(css, daTag);
         // Opacity on a span fades its colour, since a Run has no opacity of its own.
-        if (Opacidade(css) is var op && op < 1 && e2.Cor is SolidColorBrush sc)
-            e2 = e2 with { Cor = Css.Pincel(Color.FromArgb((byte)(sc.Color.A * op), sc.Color.R, sc.Color.G, sc.Color.B)) };
+        if (Opacidade(css) is var op && op < 1 && estilo.Cor is SolidColorBrush sc)
+            estilo = estilo with { Cor = Css.Pincel(Color.FromArgb((byte)(sc.Color.A * op), sc.Color.R, sc.Color.G, sc.Color.B)) };
         // An empty element with a size and a background is a colour swatch (the pie chart legend).
-        if (!no.HasChildNodes && css.ContainsKey("width") && e2.FundoAplicado && e2.Fundo is { } fundo)
+        if (!no.HasChildNodes && css.ContainsKey("width") && estilo.FundoAplicado && estilo.Fundo is { } fundo)
         {
-            var largura = Css.Tamanho(css["width"], e2.Tamanho) ?? 10;
+            var largura = Css.Tamanho(css["width"], estilo.Tamanho) ?? 10;
             var quadro = new Border
             {
                 Width = largura,
-                Height = Css.Tamanho(css.GetValueOrDefault("height"), e2.Tamanho) ?? largura,
-                CornerRadius = new CornerRadius(Css.Tamanho(css.GetValueOrDefault("border-radius"), e2.Tamanho) ?? 0),
+                Height = Css.Tamanho(css.GetValueOrDefault("height"), estilo.Tamanho) ?? largura,
+                CornerRadius = new CornerRadius(Css.Tamanho(css.GetValueOrDefault("border-radius"), estilo.Tamanho) ?? 0),
                 Background = fundo,
                 Margin = new Thickness(8, 0, 4, 0),
             };
@@ -721,7 +721,7 @@ public sealed class ConstrutorHtml
             l.FimEspaco = false;
             return;
         }
-        foreach (var c in no.ChildNodes) EmLinha(c, l, e2, link);
+        foreach (var c in no.ChildNodes) EmLinha(c, l, estilo, link);
     }
 
     /// <summary>
