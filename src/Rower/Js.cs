@@ -58,7 +58,6 @@ internal static class Js
         if (double.IsNaN(v)) return "NaN";
         if (double.IsInfinity(v)) return v > 0 ? "Infinity" : "-Infinity";
         long bits = BitConverter.DoubleToInt64Bits(v);
-        bool neg = bits < 0;
         int exp = (int)((bits >> 52) & 0x7FF);
         long mant = bits & 0xFFFFFFFFFFFFFL;
         if (exp == 0) exp = 1;

@@ -259,18 +259,14 @@ public sealed class MemoriaMeltevel : ObservableObject, Rower.IMemoriaRower
 
     private void Salvar()
     {
-        string json;
         // The JSON is built and written under the lock, so saves from two threads reach the file in
         // the order of their snapshots and the newest wins. Gravar ignores write failures.
         lock (_trava)
-        {
-            json = JsonSerializer.Serialize(new Arquivo
+            Configuracao.Gravar(_arquivo, JsonSerializer.Serialize(new Arquivo
             {
                 Apelido = _apelido,
                 Funcoes = _linhas.Select(l => new Linha { Tipo = l.Tipo, Param = l.Param, Texto = l.Texto }).ToList(),
-            }, Opcoes);
-            Configuracao.Gravar(_arquivo, json);
-        }
+            }, Opcoes));
     }
 
     private static readonly JsonSerializerOptions Opcoes = new() { WriteIndented = true };
